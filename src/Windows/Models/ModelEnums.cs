@@ -26,7 +26,8 @@ namespace Secure.Auth.Suite.Windows.Models
     {
         VALID,
         INVALID,
-        AVAILABLE
+        AVAILABLE,
+        UNKNOWN
     }
 
     /// <summary>

@@ -3,7 +3,7 @@ using Secure.Auth.Suite.Common.Models.Data;
 using System.Collections;
 using DeviceStatus = Secure.Auth.Suite.Common.Models.Data.DeviceStatus;
 using System.Security.Cryptography.X509Certificates;
-using static IRP.Common.Enumerator;
+using IRP.Common.Enumerator;
 
 namespace Secure.Auth.Suite.Windows.Utilities
 {

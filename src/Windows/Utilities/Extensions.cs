@@ -2,7 +2,6 @@ using log4net;
 using System;
 using IRP.Common.CustomException;
 using System.Net.Sockets;
-using IRP.Common.Utilities;
 
 namespace Secure.Auth.Suite.Windows.Utilities
 {

@@ -16,6 +16,7 @@ namespace Secure.Auth.Suite.Windows.ViewModel
 
     public enum DeviceViewState
     {
+        NotStarted,
         Info,
         RegisterBegin,
         RegisterProgress,

@@ -22,7 +22,8 @@ using System.Windows.Threading;
 using Attribute = Secure.Auth.Suite.Common.Models.Data.Attribute;
 using Device = Secure.Auth.Suite.Common.Models.Data.Device;
 using Extensions = Secure.Auth.Suite.Windows.Utilities.Extensions;
-using Security = Secure.Auth.Suite.Common.Models.Security;
+using Security = IRP.Common.Enumerator;
+using ILog = log4net.ILog;
 
 namespace Secure.Auth.Suite.Windows.ViewModel
 {
@@ -946,11 +947,11 @@ namespace Secure.Auth.Suite.Windows.ViewModel
 
                 log.Info("Generating CSR...");
                 string csr = certStorage.GenerateCSR(subjectName: subjectName,
-                                                     keyLength: 2048,
-                                                     subjectAlternateEmail: Owner.Email,
-                                                     subjectAlternateUpn: irpUser.Upn,
-                                                     subjectAlternateValue: subjectAlternateValue,
-                                                     subjectAlternateType: System.Security.Cryptography.X509Certificates.X509NameType.DnsName,
+                                                     keyBits: 2048,
+                                                     email: Owner.Email,
+                                                     upn: irpUser.Upn,
+                                                     generalName: subjectAlternateValue,
+                                                     nameType: System.Security.Cryptography.X509Certificates.X509NameType.DnsName,
                                                      certificateType: profile.CertificateType);
 
                 // Request Certificate
@@ -972,7 +973,7 @@ namespace Secure.Auth.Suite.Windows.ViewModel
 
                 // Install Certificate
                 log.Info($"Installing certificate for device {Name}");
-                certStorage.Install("", force: true);
+                certStorage.Install("", exportable: true);
 
                 //Update Certificate to DB
                 UpdateCertificate(dbCtx, irpResponse.XCert);

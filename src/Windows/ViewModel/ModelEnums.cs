@@ -28,7 +28,8 @@ namespace Secure.Auth.Suite.Windows.ViewModel
         GSuite,
         AAD,
         OIDC,
-        SCA
+        SCA,
+        NON
     }
 
     public enum MailType

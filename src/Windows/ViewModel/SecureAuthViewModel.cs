@@ -4,7 +4,6 @@ using Newtonsoft.Json.Linq;
 using Secure.Auth.Suite.Common.Extensions;
 using Secure.Auth.Suite.Common.Interfaces;
 using Secure.Auth.Suite.Common.Models.Data;
-using Secure.Auth.Suite.RestApi;
 using Secure.Auth.Suite.Windows.Authentication;
 using Secure.Auth.Suite.Windows.Infrastructure;
 using Secure.Auth.Suite.Windows.Models;
@@ -27,9 +26,7 @@ using System.Windows;
 using System.Windows.Automation;
 using System.Windows.Documents;
 using System.Windows.Threading;
-using ConnectionStatus = Secure.Auth.Suite.Windows.Models.ConnectionStatus;
-using ServerStatus = Secure.Auth.Suite.Common.Models.Data.ServerStatus;
-using Utilities = Secure.Auth.Suite.Windows.Utilities.Utilities;
+using ILog = log4net.ILog;
 
 namespace Secure.Auth.Suite.Windows.ViewModel
 {
@@ -490,7 +487,7 @@ namespace Secure.Auth.Suite.Windows.ViewModel
         /// </summary>
         private void IRPAuthentication(bool syncAccount)
         {
-            _dispatcher.Invoke(() => AuthState = AuthState.Activate);
+            _dispatcher.Invoke(() => AuthState = AuthState.AuthProgress);
             log.Info($"Begin authentication. Authentication type: {AuthType}");
             _irpClient.Connect(IRPCredential);
             log.Info("User " + UserId + " successfully authenticated.");
@@ -566,7 +563,7 @@ namespace Secure.Auth.Suite.Windows.ViewModel
             
             if (certificate != null)
             {
-                status = (CertificateStatus)certificate?.ValidateComplete(out chainStatus);
+                status = (CertificateStatus)certificate?.ValidateComplete(ref chainStatus);
 
                 log.Info($"Obtained certificate from windows store. {certificate?.SerialNumber} | Status : {status}");
 

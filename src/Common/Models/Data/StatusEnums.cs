@@ -25,7 +25,9 @@ namespace Secure.Auth.Suite.Common.Models.Data
         [Description("Expired")]
         EXPIRED,
         [Description("Expiring")]
-        EXPIRING
+        EXPIRING,
+        [Description("Ready")]
+        READY
     }
 
     public enum AccountStatus
@@ -47,8 +49,8 @@ namespace Secure.Auth.Suite.Common.Models.Data
     }
 
     /// <summary>
-    /// The explicit numbers 4, 7 and 8 are product identifiers. UNKNOWN is 0, and the gaps are
-    /// deliberate.
+    /// The explicit numbers 4, 7, 8, 9 and 10 are product identifiers. UNKNOWN is 0, and the gaps
+    /// are deliberate.
     /// </summary>
     public enum Product
     {
@@ -59,6 +61,10 @@ namespace Secure.Auth.Suite.Common.Models.Data
         [Description("Passwordless Workstation Logon")]
         PASSWORDLESS_WORKSTATION_LOGON = 7,
         [Description("Strong Device Authentication")]
-        STRONG_DEVICE_AUTHENTICATION = 8
+        STRONG_DEVICE_AUTHENTICATION = 8,
+        [Description("Signed Data Protection")]
+        SIGNED_DATA_PROTECTION = 9,
+        [Description("Identity Key")]
+        IDENTITY_KEY = 10
     }
 }
