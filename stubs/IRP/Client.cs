@@ -197,7 +197,7 @@ namespace IRP
                     throw new IrpException($"Node {uuid} is {node.Status} and cannot be issued a certificate.");
 
                 var request = CertificateRequest.LoadSigningRequestPem(Encoding.UTF8.GetString(csrBinary),
-                    HashAlgorithmName.SHA256, CertificateRequestLoadOptions.UnsafeLoadCertificateExtensions);
+                    HashAlgorithmName.SHA256, CertificateRequestLoadOptions.UnsafeLoadCertificateExtensions, RSASignaturePadding.Pkcs1);
 
                 using (var ca = Server.LoadCa(true))
                 {

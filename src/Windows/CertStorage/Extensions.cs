@@ -1,4 +1,5 @@
 using System;
+using System.Formats.Asn1;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Security.Cryptography.Pkcs;
@@ -51,11 +52,13 @@ namespace Secure.Auth.Suite.Windows.CertStorage
 
             CmsSigner cmsSigner = new CmsSigner(cert);
             SHA1Managed s = new SHA1Managed();
-            // SHA-1 gives 20 bytes, which make 28 Base64 characters. These are stored as UTF-16,
-            // so the attribute holds 56 bytes.
+            // SHA-1 gives 20 bytes, which make 28 Base64 characters. These are stored as UTF-16 in
+            // a DER octet string, so the attribute holds 56 bytes.
             String thumbprint = Convert.ToBase64String(s.ComputeHash(cert.GetPublicKey()));
+            AsnWriter transactionId = new AsnWriter(AsnEncodingRules.DER);
+            transactionId.WriteOctetString(Encoding.Unicode.GetBytes(thumbprint));
 
-            cmsSigner.SignedAttributes.Add(new AsnEncodedData("2.16.840.1.113733.1.9.7", Encoding.Unicode.GetBytes(thumbprint)));
+            cmsSigner.SignedAttributes.Add(new AsnEncodedData("2.16.840.1.113733.1.9.7", transactionId.Encode()));
             // extraCert travels in the message's certificate set next to the signer's certificate.
             cmsSigner.Certificates.Add(extraCert);
 

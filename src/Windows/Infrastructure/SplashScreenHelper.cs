@@ -1,4 +1,5 @@
 using System;
+using System.Threading;
 using System.Windows;
 
 namespace Secure.Auth.Suite.Windows.Infrastructure
@@ -21,9 +22,11 @@ namespace Secure.Auth.Suite.Windows.Infrastructure
 
         /// <summary>
         /// Closes the splash window on its own dispatcher and ends that thread's dispatcher loop.
+        /// The splash thread may still be creating the window, so it is waited for briefly.
         /// </summary>
         public static void Hide()
         {
+            SpinWait.SpinUntil(() => SplashScreen != null, TimeSpan.FromSeconds(10));
             SplashScreen?.Dispatcher.Invoke(() =>
             {
                 SplashScreen.Close();
