@@ -7,36 +7,17 @@ namespace Secure.Auth.Suite.Windows.Infrastructure
     /// A command from an action and an optional can-execute check; WPF's CommandManager decides
     /// when the check is asked again.
     /// </summary>
-    public class RelayCommand : ICommand
+    public class RelayCommand : RelayCommand<object>
     {
-        private readonly Action _execute;
-        private readonly Func<bool> _canExecute;
-
         public RelayCommand(Action execute, Func<bool> canExecute = null)
+            : base(_ => execute(), canExecute == null ? null : _ => canExecute())
         {
-            _execute = execute;
-            _canExecute = canExecute;
-        }
-
-        public event EventHandler CanExecuteChanged
-        {
-            add { CommandManager.RequerySuggested += value; }
-            remove { CommandManager.RequerySuggested -= value; }
-        }
-
-        public bool CanExecute(object parameter)
-        {
-            return _canExecute?.Invoke() ?? true;
-        }
-
-        public void Execute(object parameter)
-        {
-            _execute();
         }
     }
 
     /// <summary>
-    /// A command whose parameter is passed on as T.
+    /// A command whose parameter is passed on as T; WPF may ask before the parameter is bound, and
+    /// a missing parameter is passed on as T's default.
     /// </summary>
     public class RelayCommand<T> : ICommand
     {
@@ -57,12 +38,12 @@ namespace Secure.Auth.Suite.Windows.Infrastructure
 
         public bool CanExecute(object parameter)
         {
-            return _canExecute?.Invoke((T)parameter) ?? true;
+            return _canExecute?.Invoke(parameter is T value ? value : default) ?? true;
         }
 
         public void Execute(object parameter)
         {
-            _execute((T)parameter);
+            _execute(parameter is T value ? value : default);
         }
     }
 }
