@@ -128,7 +128,7 @@ namespace IRP
             bool refresh, bool logCsrResponse)
         {
             RequireAuthentication();
-            return new EntityCapability { Capability = capability, Token = string.Empty };
+            return new EntityCapability { Token = string.Empty };
         }
 
         /// <summary>

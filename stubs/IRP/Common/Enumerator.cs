@@ -67,7 +67,6 @@ namespace IRP.Common.Enumerator
 
     public enum KeyStoreType
     {
-        SOFTWARE,
-        HARDWARE
+        SOFTWARE
     }
 }

@@ -87,7 +87,6 @@ namespace IRP.Common
     /// </summary>
     public class EntityCapability
     {
-        public EntityCapabilities Capability { get; set; }
         public string Token { get; set; }
     }
 }
