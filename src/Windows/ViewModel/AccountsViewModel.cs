@@ -2,6 +2,7 @@ using log4net;
 using Secure.Auth.Suite.Windows.Infrastructure;
 using Secure.Auth.Suite.Windows.Models;
 using Secure.Auth.Suite.Windows.Properties;
+using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.ComponentModel;
@@ -11,7 +12,7 @@ using System.Windows.Data;
 
 namespace Secure.Auth.Suite.Windows.ViewModel
 {
-    class AccountsViewModel : BindableObject
+    class AccountsViewModel : BindableObject, ISharedService
     {
         private ObservableCollection<AccountModel> _accounts;
         private ICollectionView _accountsView;
@@ -74,5 +75,28 @@ namespace Secure.Auth.Suite.Windows.ViewModel
             this.AccountsView = CollectionViewSource.GetDefaultView(accounts);
             log.Info($"Total accounts : {accounts.Count}");
         }
+
+        #region ISharedService
+
+        /// <summary>
+        /// The account added through SecondaryCommand opens on its products.
+        /// </summary>
+        public void OnAuthenticationCompleted(AccountModel account)
+        {
+            _parentAction.Navigate(ViewStates.Products, account);
+        }
+
+        /// <summary>
+        /// Cancelling sign-in returns to the accounts screen.
+        /// </summary>
+        public void OnCancelled()
+        {
+            _parentAction.Navigate(ViewStates.Accounts, Accounts);
+        }
+
+        public void OnError(Exception exception)
+        {
+        }
+        #endregion
     }
 }

@@ -605,7 +605,7 @@ namespace Secure.Auth.Suite.Windows.ViewModel
                     // field skips OnAccountsChanged and navigation.
                     _selectedAccount = new AccountModel
                     {
-                        UserId = SelectedAccount == null || !SelectedAccount.UserId.Equals(UserId) ? UserId : SelectedAccount.UserId,
+                        UserId = SelectedAccount == null || !string.Equals(SelectedAccount.UserId, UserId) ? UserId : SelectedAccount.UserId,
                         Name = UserId,
                         Domain = Domain,
                         Passphrase = Passphrase,
