@@ -94,7 +94,7 @@ namespace IRP
             var accepted = user.Passphrase == credential.Passphrase ||
                            (config.Capabilities.HasFlag(ServerCapabilities.OIDC) && TokenNamesUser(credential.Passphrase, user));
             if (!accepted)
-                throw new InvalidCredentialException("Invalid credential.");
+                throw new AuthenticationException("Invalid credential.");
 
             _userId = user.Id;
         }
