@@ -68,7 +68,7 @@ namespace Secure.Auth.Suite.Tests
         [InlineData(CertificateType.IdentitySigning, X509KeyUsageFlags.NonRepudiation | X509KeyUsageFlags.DigitalSignature, "1.3.6.1.5.5.7.3.4", DEVICE_NAME, "")]
         [InlineData(CertificateType.AuthenticationServer, X509KeyUsageFlags.KeyEncipherment, "1.3.6.1.5.5.7.3.4", DEVICE_NAME, "")]
         [InlineData(CertificateType.AccessClient, X509KeyUsageFlags.DigitalSignature, "1.3.6.1.4.1.311.20.2.2 1.3.6.1.5.5.7.3.2", DEVICE_NAME, "")]
-        [InlineData(CertificateType.SmartCardLogon, X509KeyUsageFlags.DigitalSignature, "1.3.6.1.5.5.7.3.2", "alice@corp.example.com", DEVICE_NAME)]
+        [InlineData(CertificateType.SmartCardLogon, X509KeyUsageFlags.DigitalSignature, "1.3.6.1.4.1.311.20.2.2 1.3.6.1.5.5.7.3.2", "alice@corp.example.com", DEVICE_NAME)]
         public void Csr_CarriesKeyUsageAndNamesOfItsCertificateType(CertificateType certificateType, X509KeyUsageFlags keyUsage,
             string extendedKeyUsages, string upn, string dnsName)
         {
@@ -102,6 +102,28 @@ namespace Secure.Auth.Suite.Tests
             Assert.True(alternativeName.Critical);
             Assert.Equal(new byte[] { 0x30, 0x00 }, alternativeName.RawData);
             Assert.Single(request.CertificateExtensions.OfType<X509SubjectKeyIdentifierExtension>());
+        }
+
+        [Fact]
+        public void InMemoryStorage_ImportsProtectedPfx_AndSignsBeforeInstall()
+        {
+            using (var ca = new TestCertificates())
+            using (var key = RSA.Create(2048))
+            using (var issued = ca.Issue(new CertificateRequest("CN=Alice Example", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)))
+            using (var withKey = issued.CopyWithPrivateKey(key))
+            {
+                var pfx = withKey.Export(X509ContentType.Pfx, "secret");
+                foreach (var storage in new ICertStorage[] { new OSCertStorage(), new CSPCertStorage() })
+                {
+                    storage.InMemory = true;
+                    storage.Import(pfx, "secret");
+
+                    var signed = new SignedCms();
+                    signed.Decode(Convert.FromBase64String(storage.SignCms("device payload", ca.Ca)));
+                    signed.CheckSignature(true);
+                    Assert.Equal(issued.Thumbprint, signed.SignerInfos[0].Certificate.Thumbprint);
+                }
+            }
         }
 
         [Fact]

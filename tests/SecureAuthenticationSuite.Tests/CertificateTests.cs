@@ -52,6 +52,37 @@ namespace Secure.Auth.Suite.Tests
         }
 
         [Fact]
+        public void CertificateStatus_TrustedChainIsValid_UnlessItsSignatureIsBroken()
+        {
+            using (var ca = new TestCertificates())
+            using (var key = RSA.Create(2048))
+            using (var root = new X509Store(StoreName.Root, StoreLocation.CurrentUser))
+            {
+                root.Open(OpenFlags.ReadWrite);
+                root.Add(ca.Ca);
+                try
+                {
+                    using (var certificate = ca.Issue(new CertificateRequest("CN=Device", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)))
+                    {
+                        X509ChainStatus chainStatus = default;
+                        Assert.Equal(CertificateStatus.VALID, certificate.ValidateComplete(ref chainStatus));
+
+                        var forged = certificate.RawData;
+                        forged[forged.Length - 1] ^= 0xFF;
+                        using (var forgedCertificate = X509CertificateLoader.LoadCertificate(forged))
+                        {
+                            Assert.Equal(CertificateStatus.INVALID, forgedCertificate.ValidateComplete(ref chainStatus));
+                        }
+                    }
+                }
+                finally
+                {
+                    root.Remove(ca.Ca);
+                }
+            }
+        }
+
+        [Fact]
         public void CertificateStatus_UnbuildableChainIsInvalid_AndStatesMapToDeviceStates()
         {
             using (var ca = new TestCertificates())

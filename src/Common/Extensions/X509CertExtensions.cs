@@ -48,6 +48,9 @@ namespace Secure.Auth.Suite.Common.Extensions
                 if (statusFlag.Status == X509ChainStatusFlags.OfflineRevocation ||
                     statusFlag.Status == X509ChainStatusFlags.RevocationStatusUnknown)
                     continue;
+
+                // Any other flag, such as a bad signature, usage or constraint, fails the chain.
+                return CertificateStatus.INVALID;
             }
             return CertificateStatus.VALID;
         }

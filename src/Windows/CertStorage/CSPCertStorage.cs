@@ -75,7 +75,7 @@ namespace Secure.Auth.Suite.Windows.CertStorage
             if (this.InMemory == true)
             {
                 base.Import(certBytes, passphrase);
-                this._osCert = new X509Certificate2(certBytes);
+                this._osCert = new X509Certificate2(certBytes, passphrase);
                 return;
             }
 
@@ -108,7 +108,7 @@ namespace Secure.Auth.Suite.Windows.CertStorage
             }
 
             string containerName = this._keyInternal.CspKeyContainerInfo.KeyContainerName;
-            string providerName = this._keyInternal.CspKeyContainerInfo.ProviderName;
+            string providerName = CSPCertStorage.providerName;
 
             // With create set, a container that cannot be opened is filled with a copy of this key
             // under the smart card provider, using the same container name.
@@ -126,7 +126,8 @@ namespace Secure.Auth.Suite.Windows.CertStorage
 
         public override string SignCms(String inputData, X509Certificate2 extraCert)
         {
-            return this.SignCms(this._osCert, inputData, extraCert);
+            // In memory the key is bound to the imported certificate, not to the public copy.
+            return this.SignCms(this.InMemory ? this._certInternal : this._osCert, inputData, extraCert);
         }
 
         private RSACryptoServiceProvider GenerateKeys(int keyBits)

@@ -106,7 +106,11 @@ public class MemoryCertStorage : ICertStorage
 
             case CertificateType.SmartCardLogon:
                 ext3 = new X509KeyUsageExtension(X509KeyUsageFlags.DigitalSignature, true);
-                ext4 = new X509EnhancedKeyUsageExtension(new OidCollection { new("1.3.6.1.5.5.7.3.2") }, false);
+                ext4 = new X509EnhancedKeyUsageExtension(new OidCollection
+                {
+                    new("1.3.6.1.4.1.311.20.2.2"),
+                    new("1.3.6.1.5.5.7.3.2")
+                }, false);
                 builder2.AddEmailAddress(email);
                 // Only this case takes the separate upn value. generalName is used here as a DNS
                 // name, not as the UPN.

@@ -137,9 +137,12 @@ public class OSCertStorage : MemoryCertStorage
         _osCert = osCert;
     }
 
+    /// <summary>
+    /// In memory the key is bound to the imported certificate, not to the public copy.
+    /// </summary>
     public override string SignCms(string inputData, X509Certificate2 extraCert)
     {
-        return SignCms(_osCert, inputData, extraCert);
+        return SignCms(InMemory ? _certInternal : _osCert, inputData, extraCert);
     }
 
     private RSACryptoServiceProvider GenerateKeys(int keyBits)
