@@ -40,8 +40,9 @@ namespace Secure.Auth.Suite.Windows
             }
             System.Globalization.CultureInfo.DefaultThreadCurrentCulture = System.Globalization.CultureInfo.InstalledUICulture;
             // AppsUseLightTheme is 1 for light mode; any other value selects the dark theme here
-            // and in the preference handler.
-            _preLoadedTheme = (int)Microsoft.Win32.Registry.CurrentUser.OpenSubKey("Software\\Microsoft\\Windows\\CurrentVersion\\Themes\\Personalize").GetValue("AppsUseLightTheme");
+            // and in the preference handler. Without the key or value Windows shows light mode.
+            using (var personalize = Microsoft.Win32.Registry.CurrentUser.OpenSubKey("Software\\Microsoft\\Windows\\CurrentVersion\\Themes\\Personalize"))
+                _preLoadedTheme = personalize?.GetValue("AppsUseLightTheme") is int lightTheme ? lightTheme : 1;
             var theme_mode = _preLoadedTheme == 1 ? "pack://application:,,,/SecureAuthenticationSuite;component/Themes/theme-light.xaml" : "pack://application:,,,/SecureAuthenticationSuite;component/Themes/theme-dark.xaml";
             // The splash screen runs on its own STA thread with its own dispatcher, so it can
             // animate while this thread builds the main window.
@@ -95,14 +96,14 @@ namespace Secure.Auth.Suite.Windows
             base.OnStartup(e);
         }
         /// <summary>
-        /// Toast activation may arrive off the UI thread, so the window is shown through the
-        /// application dispatcher.
+        /// Toast activation may arrive off the UI thread, so the menu is hidden and the window is
+        /// shown through the application dispatcher.
         /// </summary>
         private void ToastNotificationManagerCompat_OnActivated(ToastNotificationActivatedEventArgsCompat e)
         {
-            notifyIcon.ContextMenuStrip.Hide();
             System.Windows.Application.Current.Dispatcher.Invoke((Action)delegate ()
             {
+                notifyIcon.ContextMenuStrip.Hide();
                 MainWindow.Show();
                 MainWindow.Opacity = 1;
                 MainWindow.WindowState = WindowState.Normal;
@@ -151,7 +152,9 @@ namespace Secure.Auth.Suite.Windows
         /// </summary>
         private void SystemEvents_UserPreferenceChanging(object sender, UserPreferenceChangingEventArgs e)
         {
-            int newTheme = (int)Microsoft.Win32.Registry.CurrentUser.OpenSubKey("Software\\Microsoft\\Windows\\CurrentVersion\\Themes\\Personalize").GetValue("AppsUseLightTheme");
+            int newTheme;
+            using (var personalize = Microsoft.Win32.Registry.CurrentUser.OpenSubKey("Software\\Microsoft\\Windows\\CurrentVersion\\Themes\\Personalize"))
+                newTheme = personalize?.GetValue("AppsUseLightTheme") is int lightTheme ? lightTheme : 1;
             if (newTheme != _preLoadedTheme)
             {
                 var theme_mode = newTheme == 1 ? "pack://application:,,,/SecureAuthenticationSuite;component/Themes/theme-light.xaml" : "pack://application:,,,/SecureAuthenticationSuite;component/Themes/theme-dark.xaml";

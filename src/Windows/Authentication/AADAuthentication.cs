@@ -65,6 +65,7 @@ namespace Secure.Auth.Suite.Windows.Authentication
                     await _pca.RemoveAsync(accounts.FirstOrDefault());
                     accounts = await _pca.GetAccountsAsync();
                 }
+                Token = string.Empty;
                 return true;
             }
             catch (Exception ex)

@@ -44,7 +44,7 @@ namespace Secure.Auth.Suite.Windows.Authentication
             ouathUrl = ouathUrl.Replace("/v2", "");
             // hd limits the account picker to the domain of CredentialID, and user_id suggests
             // that exact account.
-            string modifiedOuathUrl = $"{ouathUrl}&hd={domain}&user_id={CredentialID}";
+            string modifiedOuathUrl = $"{ouathUrl}&hd={Uri.EscapeDataString(domain)}&user_id={Uri.EscapeDataString(CredentialID)}";
             _tcsAuthorizationCodeResponse = new TaskCompletionSource<AuthorizationCodeResponseUrl>();
             // The dialog is expected to complete the task source. ShowDialog blocks until the
             // dialog closes, and only then is the task awaited.
@@ -91,10 +91,12 @@ namespace Secure.Auth.Suite.Windows.Authentication
         }
 
         /// <summary>
-        /// Nothing is signed out. Tokens stored by the broker under CredentialID stay in place.
+        /// Only the held token is cleared. Tokens stored by the broker under CredentialID stay in
+        /// place.
         /// </summary>
         public async Task<bool> SignOutAsync()
         {
+            Token = string.Empty;
             return true;
         }
     }

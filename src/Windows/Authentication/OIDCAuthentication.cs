@@ -37,6 +37,7 @@ namespace Secure.Auth.Suite.Windows.Authentication
 
         public async Task<bool> SignOutAsync()
         {
+            Token = string.Empty;
             return true;
         }
 

@@ -24,5 +24,29 @@ namespace Secure.Auth.Suite.Windows.Utilities
       new RNGCryptoServiceProvider().GetBytes(buffer);
       return Convert.ToBase64String(buffer);
     }
+
+    /// <summary>
+    /// Encrypts a secret for the current Windows user, for keeping it in the local database.
+    /// </summary>
+    public static byte[] Protect(string secret)
+    {
+      return ProtectedData.Protect(Encoding.UTF8.GetBytes(secret), null, DataProtectionScope.CurrentUser);
+    }
+
+    /// <summary>
+    /// Reverses Protect. Bytes that this user cannot decrypt, such as an empty token, give an
+    /// empty string.
+    /// </summary>
+    public static string Unprotect(byte[] data)
+    {
+      try
+      {
+        return Encoding.UTF8.GetString(ProtectedData.Unprotect(data, null, DataProtectionScope.CurrentUser));
+      }
+      catch (CryptographicException)
+      {
+        return string.Empty;
+      }
+    }
   }
 }

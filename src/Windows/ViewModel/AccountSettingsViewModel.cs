@@ -94,7 +94,7 @@ namespace Secure.Auth.Suite.Windows.ViewModel
                 string mailSubject = _mailType == MailType.SendLog ? subject : Resources.SUPPORTENQUIRY;
                 string mailContent = _mailType == MailType.SendLog ? sbSysInfo.ToString() : string.Empty;
 
-                SmtpClient client = new SmtpClient();
+                using SmtpClient client = new SmtpClient();
 
                 // Mail is written to a fresh random temp folder so the only file in it is this
                 // message, which is what files[0] relies on below.
@@ -106,7 +106,7 @@ namespace Secure.Auth.Suite.Windows.ViewModel
                 client.DeliveryMethod = SmtpDeliveryMethod.SpecifiedPickupDirectory;
                 client.PickupDirectoryLocation = pickupDirectory;
 
-                MailMessage msg = new MailMessage(Owner.Email, Owner.ContactEmail, mailSubject, mailContent);
+                using MailMessage msg = new MailMessage(Owner.Email, Owner.ContactEmail, mailSubject, mailContent);
                 if (_mailType == MailType.SendLog)
                     msg.Attachments.Add(new Attachment(logPath));
 

@@ -693,8 +693,8 @@ namespace Secure.Auth.Suite.Windows.ViewModel
                 //Get device attribute models.
                 var deviceAttrs = GetDeviceAttributes(dbCtx);
                 // Attributes must be set before the node is built below, because the node reads
-                // its id, name, MAC and serial number from this dictionary. A key that is missing
-                // throws KeyNotFoundException.
+                // its id, name, MAC and serial number from this dictionary. Empty values were
+                // dropped from it, so a missing MAC or serial number is sent empty.
                 _dispatcher.Invoke(() => { return Attributes = deviceAttrs; });
 
                 //Build Node Payload
@@ -705,8 +705,8 @@ namespace Secure.Auth.Suite.Windows.ViewModel
                     Status = default(IRP.Common.Enumerator.NodeStatus),
                     Id = Attributes["Vendor Device Id"],
                     Name = Attributes["Device Name"],
-                    MacId = Attributes["MAC Address"],
-                    SerialNumber = Attributes["Serial Number"],
+                    MacId = Attributes.GetValueOrDefault("MAC Address", string.Empty),
+                    SerialNumber = Attributes.GetValueOrDefault("Serial Number", string.Empty),
                     Attributes = new List<IRP.Common.Attribute>()
                 };
 
@@ -1053,7 +1053,9 @@ namespace Secure.Auth.Suite.Windows.ViewModel
                 return string.Empty;
             }
 
-            return property + "=" + value;
+            // Quoted, with inner quotes doubled, so a comma or other special character stays in
+            // the value.
+            return property + "=\"" + value.Replace("\"", "\"\"") + "\"";
         }
 
         //Update Certificate to DB.
@@ -1185,18 +1187,15 @@ namespace Secure.Auth.Suite.Windows.ViewModel
             return toastId;
         }
         /// <summary>
-        /// Removes only the first scheduled toast tagged with the owner's UserId. Any other
-        /// scheduled toasts with that tag stay queued.
+        /// Removes every scheduled toast tagged with the owner's UserId.
         /// </summary>
         void RemoveWindowsNotifications()
         {
             var notifier = ToastNotificationManagerCompat.CreateToastNotifier();
 
-            //Remove scheduled notification from windows.
-            var shdToast = notifier.GetScheduledToastNotifications()
-                                   .FirstOrDefault(i => i.Tag == _owner.UserId);
-
-            if (shdToast != default)
+            //Remove scheduled notifications from windows.
+            foreach (var shdToast in notifier.GetScheduledToastNotifications()
+                                             .Where(i => i.Tag == _owner.UserId))
             {
                 notifier.RemoveFromSchedule(shdToast);
                 log.Info($"Removed scheduled notification from windows. Tag :{shdToast.Tag}");
@@ -1204,7 +1203,8 @@ namespace Secure.Auth.Suite.Windows.ViewModel
         }
         void DeleteNotifications(SasDbContext dbCtx, Certificate certItem)
         {
-            var prevNotifications = dbCtx.Notifications.Where(x => x.CertificateId != certItem.Id);
+            var prevNotifications = dbCtx.Notifications.Where(x => x.CertificateId != certItem.Id &&
+                                                                   dbCtx.Certificates.Any(c => c.Id == x.CertificateId && c.DeviceId == certItem.DeviceId));
 
             if (!prevNotifications.Any())
             {
@@ -1222,8 +1222,8 @@ namespace Secure.Auth.Suite.Windows.ViewModel
         }
         /// <summary>
         /// Replaces the reminders for this device's newest certificate. It clears database
-        /// notifications tied to other certificates and removes a pending Windows toast before
-        /// scheduling new ones.
+        /// notifications tied to this device's other certificates and removes the owner's pending
+        /// Windows toasts before scheduling new ones.
         /// </summary>
         void VerifyAndScheduleNotifications(SasDbContext dbCtx, int renewalDays)
         {

@@ -353,7 +353,7 @@ namespace Secure.Auth.Suite.Windows.ViewModel
                     Error = string.Empty;
                 });
 
-                ServiceRecord.Clear();
+                ServiceRecord?.Clear();
                 log.Info("Finding IRP service...");
                 ServiceRecord =
                     IRP.Client.FindService(Domain, IRP.Common.Enumerator.Protocol.TCP);
@@ -463,8 +463,8 @@ namespace Secure.Auth.Suite.Windows.ViewModel
                 }
 
                 // IRPAuthentication blocks on the network, so it runs off the UI thread. Its
-                // exceptions are not caught here.
-                Task.Run(() => { IRPAuthentication(syncAccount); });
+                // exceptions are awaited and caught here.
+                await Task.Run(() => { IRPAuthentication(syncAccount); });
             }
             catch (Exception ex)
             {
@@ -721,7 +721,7 @@ namespace Secure.Auth.Suite.Windows.ViewModel
 
                             // A missing token is read as empty bytes. An expired or unreadable
                             // token becomes empty, so the user must sign in again.
-                            var token = Encoding.UTF8.GetString(account?.Token ?? new byte[0]);
+                            var token = Crypto.Unprotect(account?.Token ?? new byte[0]);
                             var localtoken = ValidateToken(token) ? token : string.Empty;
                             Passphrase = localtoken;
                             accountModel.Passphrase = localtoken;
@@ -784,7 +784,7 @@ namespace Secure.Auth.Suite.Windows.ViewModel
                {
                    var device = new ProductModel
                    {
-                       UserId = UserId,
+                       UserId = accountModel.UserId,
                        Type = x.Product,
                        LicenseKey = Encoding.UTF8.GetString(x.Token),
                        Status = x.Status,
@@ -834,7 +834,7 @@ namespace Secure.Auth.Suite.Windows.ViewModel
                 // token is used if it is still valid.
                 if (_forceIgnoreSCA)
                 {
-                    var localtoken = ValidateToken(Encoding.UTF8.GetString(user.Token)) ? Encoding.UTF8.GetString(user.Token) : string.Empty;
+                    var localtoken = ValidateToken(Crypto.Unprotect(user.Token)) ? Crypto.Unprotect(user.Token) : string.Empty;
                     Passphrase = AuthType == IRPAuthType.OIDC ? localtoken : Passphrase;
                     IRPCredential.Passphrase = Passphrase;
                     return null;
@@ -852,7 +852,7 @@ namespace Secure.Auth.Suite.Windows.ViewModel
                     return new X509Certificate2(userCertificate.Content);
                 }
                 
-                var token = ValidateToken(Encoding.UTF8.GetString(user.Token)) ? Encoding.UTF8.GetString(user.Token) : string.Empty;
+                var token = ValidateToken(Crypto.Unprotect(user.Token)) ? Crypto.Unprotect(user.Token) : string.Empty;
                 Passphrase = AuthType == IRPAuthType.OIDC ? token : Passphrase;
                 IRPCredential.Passphrase = Passphrase;
             }
@@ -1001,7 +1001,8 @@ namespace Secure.Auth.Suite.Windows.ViewModel
 
         /// <summary>
         /// Updates or inserts the account row. A NON auth type stores an empty token; otherwise the
-        /// current credential secret is saved as UTF-8 so it can be reused next launch.
+        /// current credential secret is saved encrypted for this Windows user so it can be reused
+        /// next launch.
         /// </summary>
         private void UpdateUser(SasDbContext dbCtx, string userId, AccountModel userAccount)
         {
@@ -1012,7 +1013,7 @@ namespace Secure.Auth.Suite.Windows.ViewModel
                 var user = dbCtx.Accounts.Where(x => x.UserId == userId).FirstOrDefault();
                 if (user != null)
                 {
-                    user.Token = AuthType == IRPAuthType.NON ? new byte[0] : Encoding.UTF8.GetBytes(IRPCredential.Passphrase);
+                    user.Token = AuthType == IRPAuthType.NON ? new byte[0] : Crypto.Protect(IRPCredential.Passphrase);
                     user.ModifiedTime = DateTime.UtcNow;
                     user.Organization = userAccount.Organization;
                     user.Name = userAccount.Name;
@@ -1038,7 +1039,7 @@ namespace Secure.Auth.Suite.Windows.ViewModel
                     Name = userAccount.Name,
                     Domain = Domain,
                     Organization = userAccount.Organization,
-                    Token = AuthType == IRPAuthType.NON ? new byte[0] : Encoding.UTF8.GetBytes(IRPCredential.Passphrase),
+                    Token = AuthType == IRPAuthType.NON ? new byte[0] : Crypto.Protect(IRPCredential.Passphrase),
                     ContactName = userAccount.ContactName,
                     ContactPhone = userAccount.ContactPhone,
                     ContactEmail = userAccount.ContactEmail
