@@ -16,7 +16,7 @@ namespace Secure.Auth.Suite.Windows.CertStorage
     /// </summary>
     public class CSPCertStorage : MemoryCertStorage
     {
-        private const String providerName = @"Microsoft Base Smart Card Crypto Provider";
+        private const String providerName = Constants.SMARTCARDSTORE;
         protected bool _inMemory;
         protected X509Certificate2 _osCert;
 
@@ -108,7 +108,6 @@ namespace Secure.Auth.Suite.Windows.CertStorage
             }
 
             string containerName = this._keyInternal.CspKeyContainerInfo.KeyContainerName;
-            string providerName = CSPCertStorage.providerName;
 
             // With create set, a container that cannot be opened is filled with a copy of this key
             // under the smart card provider, using the same container name.
@@ -132,14 +131,12 @@ namespace Secure.Auth.Suite.Windows.CertStorage
 
         private RSACryptoServiceProvider GenerateKeys(int keyBits)
         {
-            string IRP_PROVIDER = CSPCertStorage.providerName;
             string containerName = Guid.NewGuid().ToString();
 
             IntPtr hCryptProv = IntPtr.Zero;
-            String defaultContainer = containerName;
             // CRYPT_NEWKEYSET creates a new container under the GUID name. It fails if the
             // provider cannot create one, for example when no card is present.
-            bool bRes = CryptoAPI.CryptAcquireContext(ref hCryptProv, defaultContainer, IRP_PROVIDER,
+            bool bRes = CryptoAPI.CryptAcquireContext(ref hCryptProv, containerName, providerName,
                                                        CryptoAPI.ProviderType.PROV_RSA_FULL, CryptoAPI.ContextFlags.CRYPT_NEWKEYSET);
             if (!bRes)
             {
@@ -148,7 +145,7 @@ namespace Secure.Auth.Suite.Windows.CertStorage
 
             //this way you can be sure that the object is created by the card
             CspParameters cspParams = new CspParameters();
-            cspParams.ProviderName = IRP_PROVIDER;
+            cspParams.ProviderName = providerName;
             cspParams.KeyContainerName = containerName;
             cspParams.ProviderType = (int)CryptoAPI.ProviderType.PROV_RSA_FULL;
             // The key is generated inside that container and cannot be exported from the card
@@ -231,29 +228,29 @@ namespace Secure.Auth.Suite.Windows.CertStorage
             }
 
             // test provider
-            StringBuilder buff1 = new StringBuilder(1024);
+            StringBuilder containerBuffer = new StringBuilder(1024);
             uint size = 1024;
-            if (CryptoAPI.CryptGetProvParam(hCryptProv, CryptoAPI.ProviderParamType.PP_CONTAINER, buff1, ref size, 0))
+            if (CryptoAPI.CryptGetProvParam(hCryptProv, CryptoAPI.ProviderParamType.PP_CONTAINER, containerBuffer, ref size, 0))
             {
-                String readerName = buff1.ToString();
+                String readerName = containerBuffer.ToString();
             }
 
-            IntPtr key_handel = IntPtr.Zero;
+            IntPtr keyHandle = IntPtr.Zero;
             //Load the card private keys 
-            if (!CryptoAPI.CryptGetUserKey(hCryptProv, 1, ref key_handel))
+            if (!CryptoAPI.CryptGetUserKey(hCryptProv, 1, ref keyHandle))
             {
                 // unable to get key handle,
                 Win32Exception exception = new Win32Exception();
                 throw new Exception("CryptGetUserKey failed with error 0x" + exception.NativeErrorCode.ToString("X8") + " " + "\n" + '\t' + "Description : " + exception.Message);
             }
 
-            if (!CryptoAPI.CryptSetKeyParam(key_handel, CryptoAPI.KeyParameter.KP_CERTIFICATE, certBlob, 0))
+            if (!CryptoAPI.CryptSetKeyParam(keyHandle, CryptoAPI.KeyParameter.KP_CERTIFICATE, certBlob, 0))
             {
                 Win32Exception exception = new Win32Exception();
                 throw new Exception("Private key imported into the card but certificate loading failed with error 0x" + exception.NativeErrorCode.ToString("X8") + "\n" + '\t' + "Description : " + exception.Message);
             }
 
-            CryptoAPI.CryptDestroyKey(key_handel);
+            CryptoAPI.CryptDestroyKey(keyHandle);
             CryptoAPI.CryptReleaseContext(hCryptProv, 0);
         }
     }

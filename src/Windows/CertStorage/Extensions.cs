@@ -58,7 +58,7 @@ namespace Secure.Auth.Suite.Windows.CertStorage
             AsnWriter transactionId = new AsnWriter(AsnEncodingRules.DER);
             transactionId.WriteOctetString(Encoding.Unicode.GetBytes(thumbprint));
 
-            cmsSigner.SignedAttributes.Add(new AsnEncodedData("2.16.840.1.113733.1.9.7", transactionId.Encode()));
+            cmsSigner.SignedAttributes.Add(new AsnEncodedData(Constants.P7_OID_TRANSACTIONID, transactionId.Encode()));
             // extraCert travels in the message's certificate set next to the signer's certificate.
             cmsSigner.Certificates.Add(extraCert);
 

@@ -60,9 +60,9 @@ public class MemoryCertStorage : ICertStorage
         var certRequest =
             new CertificateRequest(subjectName, rsa, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
 
-        X509KeyUsageExtension ext3 = null;
-        X509EnhancedKeyUsageExtension ext4 = null;
-        var builder2 = new SubjectAlternativeNameBuilder();
+        X509KeyUsageExtension keyUsage = null;
+        X509EnhancedKeyUsageExtension enhancedKeyUsage = null;
+        var altNameBuilder = new SubjectAlternativeNameBuilder();
 
         // Each case sets the key usage, which is marked critical, and the extended key usage for
         // that purpose. A value not listed adds neither extension, but the alternative-name and
@@ -70,60 +70,60 @@ public class MemoryCertStorage : ICertStorage
         switch (certificateType)
         {
             case CertificateType.IdentityDecryption:
-                ext3 = new X509KeyUsageExtension(
+                keyUsage = new X509KeyUsageExtension(
                     X509KeyUsageFlags.KeyEncipherment | X509KeyUsageFlags.DigitalSignature, true);
-                // 1.3.6.1.5.5.7.3.4 is the secure email (email protection) purpose.
-                ext4 = new X509EnhancedKeyUsageExtension(new OidCollection { new("1.3.6.1.5.5.7.3.4") }, false);
-                builder2.AddEmailAddress(email);
-                builder2.AddUserPrincipalName(generalName);
+                // EKU_OID_EMAIL is the secure email (email protection) purpose.
+                enhancedKeyUsage = new X509EnhancedKeyUsageExtension(new OidCollection { new(Constants.EKU_OID_EMAIL) }, false);
+                altNameBuilder.AddEmailAddress(email);
+                altNameBuilder.AddUserPrincipalName(generalName);
                 break;
 
             case CertificateType.IdentitySigning:
-                ext3 = new X509KeyUsageExtension(
+                keyUsage = new X509KeyUsageExtension(
                     X509KeyUsageFlags.NonRepudiation | X509KeyUsageFlags.DigitalSignature, true);
-                ext4 = new X509EnhancedKeyUsageExtension(new OidCollection { new("1.3.6.1.5.5.7.3.4") }, false);
-                builder2.AddEmailAddress(email);
-                builder2.AddUserPrincipalName(generalName);
+                enhancedKeyUsage = new X509EnhancedKeyUsageExtension(new OidCollection { new(Constants.EKU_OID_EMAIL) }, false);
+                altNameBuilder.AddEmailAddress(email);
+                altNameBuilder.AddUserPrincipalName(generalName);
                 break;
 
             case CertificateType.AuthenticationServer:
-                ext3 = new X509KeyUsageExtension(X509KeyUsageFlags.KeyEncipherment, true);
-                ext4 = new X509EnhancedKeyUsageExtension(new OidCollection { new("1.3.6.1.5.5.7.3.4") }, false);
-                builder2.AddEmailAddress(email);
-                builder2.AddUserPrincipalName(generalName);
+                keyUsage = new X509KeyUsageExtension(X509KeyUsageFlags.KeyEncipherment, true);
+                enhancedKeyUsage = new X509EnhancedKeyUsageExtension(new OidCollection { new(Constants.EKU_OID_EMAIL) }, false);
+                altNameBuilder.AddEmailAddress(email);
+                altNameBuilder.AddUserPrincipalName(generalName);
                 break;
 
             case CertificateType.AccessClient:
-                ext3 = new X509KeyUsageExtension(X509KeyUsageFlags.DigitalSignature, true);
-                ext4 = new X509EnhancedKeyUsageExtension(new OidCollection
+                keyUsage = new X509KeyUsageExtension(X509KeyUsageFlags.DigitalSignature, true);
+                enhancedKeyUsage = new X509EnhancedKeyUsageExtension(new OidCollection
                 {
-                    new("1.3.6.1.4.1.311.20.2.2"),
-                    new("1.3.6.1.5.5.7.3.2")
+                    new(Constants.EKU_OID_SCARDAUTH),
+                    new(Constants.EKU_OID_CLIENTAUTH)
                 }, false);
-                builder2.AddEmailAddress(email);
-                builder2.AddUserPrincipalName(generalName);
+                altNameBuilder.AddEmailAddress(email);
+                altNameBuilder.AddUserPrincipalName(generalName);
                 break;
 
             case CertificateType.SmartCardLogon:
-                ext3 = new X509KeyUsageExtension(X509KeyUsageFlags.DigitalSignature, true);
-                ext4 = new X509EnhancedKeyUsageExtension(new OidCollection
+                keyUsage = new X509KeyUsageExtension(X509KeyUsageFlags.DigitalSignature, true);
+                enhancedKeyUsage = new X509EnhancedKeyUsageExtension(new OidCollection
                 {
-                    new("1.3.6.1.4.1.311.20.2.2"),
-                    new("1.3.6.1.5.5.7.3.2")
+                    new(Constants.EKU_OID_SCARDAUTH),
+                    new(Constants.EKU_OID_CLIENTAUTH)
                 }, false);
-                builder2.AddEmailAddress(email);
+                altNameBuilder.AddEmailAddress(email);
                 // Only this case takes the separate upn value. generalName is used here as a DNS
                 // name, not as the UPN.
-                builder2.AddUserPrincipalName(upn);
-                builder2.AddDnsName(generalName);
+                altNameBuilder.AddUserPrincipalName(upn);
+                altNameBuilder.AddDnsName(generalName);
                 break;
         }
 
-        if (ext3 != null) certRequest.CertificateExtensions.Add(ext3);
-        if (ext4 != null) certRequest.CertificateExtensions.Add(ext4);
+        if (keyUsage != null) certRequest.CertificateExtensions.Add(keyUsage);
+        if (enhancedKeyUsage != null) certRequest.CertificateExtensions.Add(enhancedKeyUsage);
 
         // The alternative-name extension is marked critical and is always added, even when empty.
-        certRequest.CertificateExtensions.Add(builder2.Build(true));
+        certRequest.CertificateExtensions.Add(altNameBuilder.Build(true));
         // The key identifier is derived from the request's public key, so it matches the key that
         // signs the CSR.
         certRequest.CertificateExtensions.Add(new X509SubjectKeyIdentifierExtension(certRequest.PublicKey, false));
@@ -154,9 +154,9 @@ public class MemoryCertStorage : ICertStorage
 
             // The certificate is rebuilt from its raw DER so that CopyWithPrivateKey attaches the
             // in-memory key.
-            var cert2 = new X509Certificate2(cert.RawData, "");
-            cert2 = cert2.CopyWithPrivateKey(_keyInternal);
-            _certInternal = cert2;
+            var publicCert = new X509Certificate2(cert.RawData, "");
+            publicCert = publicCert.CopyWithPrivateKey(_keyInternal);
+            _certInternal = publicCert;
         }
     }
 

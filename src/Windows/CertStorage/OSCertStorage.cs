@@ -13,7 +13,7 @@ namespace Secure.Auth.Suite.Windows.CertStorage;
 /// </summary>
 public class OSCertStorage : MemoryCertStorage
 {
-    private const string providerName = "Microsoft Enhanced RSA and AES Cryptographic Provider";
+    private const string providerName = Constants.WINDOWSSTORE;
 
     protected bool _inMemory;
 
@@ -147,14 +147,12 @@ public class OSCertStorage : MemoryCertStorage
 
     private RSACryptoServiceProvider GenerateKeys(int keyBits)
     {
-        var providerName = OSCertStorage.providerName;
         var keyContainerName = Guid.NewGuid().ToString();
         var cspParameters = new CspParameters();
         cspParameters.ProviderName = providerName;
         cspParameters.KeyContainerName = keyContainerName;
-        // Provider type 24 matches PROV_RSA_AES, the type used when the container is created in
-        // ImportKeyContainer.
-        cspParameters.ProviderType = 24;
+        // PROV_RSA_AES matches the type used when the container is created in ImportKeyContainer.
+        cspParameters.ProviderType = Constants.PROV_RSA_AES;
         // The private key cannot be exported, so GetKeyContainer never has to recreate this
         // container from a blob.
         cspParameters.Flags = CspProviderFlags.UseNonExportableKey;
@@ -168,7 +166,7 @@ public class OSCertStorage : MemoryCertStorage
         var cspParameters = new CspParameters
         {
             ProviderName = providerName,
-            ProviderType = 24,
+            ProviderType = Constants.PROV_RSA_AES,
             Flags = CspProviderFlags.UseExistingKey,
             KeyContainerName = containerName
         };
@@ -196,10 +194,10 @@ public class OSCertStorage : MemoryCertStorage
 
     private void ImportKeyContainer(string containerName, byte[] keyBlob)
     {
-        var zero = IntPtr.Zero;
+        var hCryptProv = IntPtr.Zero;
 
         // CRYPT_NEWKEYSET fails if a container with this name already exists.
-        if (!CryptoAPI.CryptAcquireContext(ref zero, containerName, providerName,
+        if (!CryptoAPI.CryptAcquireContext(ref hCryptProv, containerName, providerName,
                 CryptoAPI.ProviderType.PROV_RSA_AES, CryptoAPI.ContextFlags.CRYPT_NEWKEYSET))
         {
             var exception = new Win32Exception();
@@ -207,16 +205,16 @@ public class OSCertStorage : MemoryCertStorage
                                 "\n\tDescription: " + exception.Message);
         }
 
-        var zero2 = IntPtr.Zero;
+        var hImpKey = IntPtr.Zero;
         // The returned key handle is not needed. Importing the blob persists the key in the
         // container.
-        if (!CryptoAPI.CryptImportKey(zero, keyBlob, (uint)keyBlob.Length, IntPtr.Zero, 0u, ref zero2))
+        if (!CryptoAPI.CryptImportKey(hCryptProv, keyBlob, (uint)keyBlob.Length, IntPtr.Zero, 0u, ref hImpKey))
         {
-            var exception2 = new Win32Exception();
-            throw new Exception("Failed to import key. Error: 0x" + exception2.NativeErrorCode.ToString("X8") +
-                                " \n\tDescription: " + exception2.Message);
+            var exception = new Win32Exception();
+            throw new Exception("Failed to import key. Error: 0x" + exception.NativeErrorCode.ToString("X8") +
+                                " \n\tDescription: " + exception.Message);
         }
 
-        CryptoAPI.CryptReleaseContext(zero, 0u);
+        CryptoAPI.CryptReleaseContext(hCryptProv, 0u);
     }
 }

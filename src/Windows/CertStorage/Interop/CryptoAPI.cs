@@ -120,7 +120,6 @@ namespace Secure.Auth.Suite.Windows.CertStorage.Interop
         #endregion
 
         #region ProviderParamType
-        #region ProviderParamType
         /// <summary>
         /// PP_CLIENT_HWND and PP_ENUMALGS share the value 1. In wincrypt the first is a set
         /// parameter and the second a get parameter, so a switch over this enum cannot tell them
@@ -191,7 +190,6 @@ namespace Secure.Auth.Suite.Windows.CertStorage.Interop
             CRYPT_SILENT = 0x00000040,
             CRYPT_DEFAULT_CONTAINER_OPTIONAL = 0x00000080
         }
-        #endregion
         #endregion
 
         #region Key Parameters
