@@ -5,6 +5,7 @@ using Microsoft.Toolkit.Uwp.Notifications;
 using Secure.Auth.Suite.Common.Extensions;
 using Secure.Auth.Suite.Common.Interfaces;
 using Secure.Auth.Suite.Common.Models.Data;
+using Secure.Auth.Suite.Common.Utils;
 using Secure.Auth.Suite.Windows.CertStorage;
 using Secure.Auth.Suite.Windows.Infrastructure;
 using Secure.Auth.Suite.Windows.Models;
@@ -31,12 +32,10 @@ namespace Secure.Auth.Suite.Windows.ViewModel
     {
         int _id;
         int _selectedTab;
-        string _deviceId;
         string _name;
         string _model;
         string _serialNumber;
         string _ownerName;
-        string _os;
         string _error;
         string _action;
         bool _isBusy;
@@ -141,7 +140,7 @@ namespace Secure.Auth.Suite.Windows.ViewModel
         {
             get
             {
-                return _attributes["Model Name"];
+                return _attributes[AttributeConstants.ATTR_MODELNAME];
             }
             set
             {
@@ -152,7 +151,7 @@ namespace Secure.Auth.Suite.Windows.ViewModel
         {
             get
             {
-                return _attributes["Serial Number"];
+                return _attributes[AttributeConstants.ATTR_SERIALNUMBER];
             }
             set
             {
@@ -362,24 +361,24 @@ namespace Secure.Auth.Suite.Windows.ViewModel
                     {
                         log.Info("Fetching certificates from database...");
 
-                        var certindb = dbCtx.Certificates
+                        var certInDb = dbCtx.Certificates
                                            .Where(x => x.DeviceId == id)
                                            .OrderByDescending(x => x.CreatedTime)
                                            .FirstOrDefault();
 
                         //Display cert info
-                        if (certindb != null)
+                        if (certInDb != null)
                         {
                             // If the owner has no DEV_AUTH profile, reminders and the expiring
                             // state use 30 days.
                             var profileData = Owner.Profiles.Where(x => x.CertificateType == Security.CertificateType.DEV_AUTH)?.FirstOrDefault();
                             var renewalDays = profileData?.RenewalThreshold ?? 30;
 
-                            X509Certificate2 x509Cert = new(certindb.Content);
+                            X509Certificate2 x509Cert = new(certInDb.Content);
 
                             _dispatcher.Invoke(new Action(() =>
                             {
-                                Certificate = new CertificateModel(x509Cert, (CertificateValidity)certindb.Status);
+                                Certificate = new CertificateModel(x509Cert, (CertificateValidity)certInDb.Status);
                                 _ = Certificate.UpdateStatus(renewalDays);
                             }));
 
@@ -391,13 +390,7 @@ namespace Secure.Auth.Suite.Windows.ViewModel
                     }
                     else
                     {
-                        _dispatcher.Invoke(() =>
-                        {
-                            CertificateModel cert = null;
-                            Certificate = null;
-
-                            return cert;
-                        });
+                        _dispatcher.Invoke(() => Certificate = null);
                     }
                 }
             });
@@ -462,7 +455,7 @@ namespace Secure.Auth.Suite.Windows.ViewModel
                 {
                     if (!CheckIRPClientConnection()) { return; }
 
-                    _dispatcher.Invoke(() => { return DeviceViewState = DeviceViewState.RegisterProgress; });
+                    _dispatcher.Invoke(() => DeviceViewState = DeviceViewState.RegisterProgress);
                     log.Info("Initiating device registration for user " + Owner.Name);
 
                     //Create Device and update to IRP server.
@@ -478,7 +471,7 @@ namespace Secure.Auth.Suite.Windows.ViewModel
                         log.Info($"Initiating device {irpDevice.DeviceName} activation for user {Owner.Name}");
 
                         // Device activation has already been auto-approved - start with activation immediately
-                        _dispatcher.Invoke(() => { return DeviceViewState = DeviceViewState.ActivateProgress; });
+                        _dispatcher.Invoke(() => DeviceViewState = DeviceViewState.ActivateProgress);
 
                         (X509Certificate2 xCert, int renewalOffset) = ActivateDevice();
 
@@ -581,11 +574,11 @@ namespace Secure.Auth.Suite.Windows.ViewModel
                 {
                     if (!CheckIRPClientConnection()) { return; }
 
-                    _dispatcher.Invoke(() => { return DeviceViewState = DeviceViewState.ActivateProgress; });
+                    _dispatcher.Invoke(() => DeviceViewState = DeviceViewState.ActivateProgress);
 
                     DeviceStatus currentDeviceStatus = SyncDevice();
 
-                    _dispatcher.Invoke(() => { return DeviceStatus = currentDeviceStatus; });
+                    _dispatcher.Invoke(() => DeviceStatus = currentDeviceStatus);
 
                     // Only these statuses lead to issuing a certificate. Any other status sends
                     // the view back to NotStarted.
@@ -611,7 +604,7 @@ namespace Secure.Auth.Suite.Windows.ViewModel
                     }
                     else
                     {
-                        _dispatcher.Invoke(() => { return DeviceViewState = DeviceViewState.NotStarted; });
+                        _dispatcher.Invoke(() => DeviceViewState = DeviceViewState.NotStarted);
                     }
 
                 }
@@ -661,16 +654,16 @@ namespace Secure.Auth.Suite.Windows.ViewModel
             DeviceAttribute deviceAttribute = _parentAction.GetDeviceAttributes();
             var devAttrs = new Dictionary<string, string>()
                             {
-                                { "Device Name", deviceAttribute.DeviceName },
-                                { "Vendor Device Id", deviceAttribute.VendorDeviceId },
-                                { "Serial Number", deviceAttribute.SerialNumber },
-                                { "MAC Address", deviceAttribute.MacAddress },
-                                { "Model Name", deviceAttribute.ModelName },
-                                { "OS Name", deviceAttribute.OSName },
-                                { "OS Version", deviceAttribute.OSVersion },
-                                { "Manufacturer Name", deviceAttribute.ManufacturerName },
-                                { "Processor Details", deviceAttribute.ProcessorDetails },
-                                { "Domain Joined", deviceAttribute.DomainJoined.ToString() },
+                                { AttributeConstants.ATTR_DEVICENAME, deviceAttribute.DeviceName },
+                                { AttributeConstants.ATTR_VENDORDEVICEID, deviceAttribute.VendorDeviceId },
+                                { AttributeConstants.ATTR_SERIALNUMBER, deviceAttribute.SerialNumber },
+                                { AttributeConstants.ATTR_MAC, deviceAttribute.MacAddress },
+                                { AttributeConstants.ATTR_MODELNAME, deviceAttribute.ModelName },
+                                { AttributeConstants.ATTR_OSNAME, deviceAttribute.OSName },
+                                { AttributeConstants.ATTR_OSVERSION, deviceAttribute.OSVersion },
+                                { AttributeConstants.ATTR_MANUFACTURERNAME, deviceAttribute.ManufacturerName },
+                                { AttributeConstants.ATTR_PROCESSORDETAILS, deviceAttribute.ProcessorDetails },
+                                { AttributeConstants.ATTR_DOMAINJOINED, deviceAttribute.DomainJoined.ToString() },
                             }.Where(f => f.Value.IsNotNullNorEmpty());
 
             return devAttrs.OrderBy(x => x.Key).ToDictionary(x => x.Key, x => x.Value);
@@ -695,7 +688,7 @@ namespace Secure.Auth.Suite.Windows.ViewModel
                 // Attributes must be set before the node is built below, because the node reads
                 // its id, name, MAC and serial number from this dictionary. Empty values were
                 // dropped from it, so a missing MAC or serial number is sent empty.
-                _dispatcher.Invoke(() => { return Attributes = deviceAttrs; });
+                _dispatcher.Invoke(() => Attributes = deviceAttrs);
 
                 //Build Node Payload
                 Device deviceModel = new();
@@ -703,10 +696,10 @@ namespace Secure.Auth.Suite.Windows.ViewModel
                 var nodeInfo = new IRP.Common.Node
                 {
                     Status = default(IRP.Common.Enumerator.NodeStatus),
-                    Id = Attributes["Vendor Device Id"],
-                    Name = Attributes["Device Name"],
-                    MacId = Attributes.GetValueOrDefault("MAC Address", string.Empty),
-                    SerialNumber = Attributes.GetValueOrDefault("Serial Number", string.Empty),
+                    Id = Attributes[AttributeConstants.ATTR_VENDORDEVICEID],
+                    Name = Attributes[AttributeConstants.ATTR_DEVICENAME],
+                    MacId = Attributes.GetValueOrDefault(AttributeConstants.ATTR_MAC, string.Empty),
+                    SerialNumber = Attributes.GetValueOrDefault(AttributeConstants.ATTR_SERIALNUMBER, string.Empty),
                     Attributes = new List<IRP.Common.Attribute>()
                 };
 
@@ -799,7 +792,7 @@ namespace Secure.Auth.Suite.Windows.ViewModel
         {
             try
             {
-                IRP.Common.Node irpDevice = _irpClient.GetNode(Attributes["Vendor Device Id"], false);
+                IRP.Common.Node irpDevice = _irpClient.GetNode(Attributes[AttributeConstants.ATTR_VENDORDEVICEID], false);
 
                 // A server node status that maps to null keeps the device status the view model
                 // already has.
@@ -828,7 +821,7 @@ namespace Secure.Auth.Suite.Windows.ViewModel
             try
             {
                 Dictionary<string, string> irpAttributes = _irpClient
-                                                        .GetNode(Attributes["Vendor Device Id"], false)
+                                                        .GetNode(Attributes[AttributeConstants.ATTR_VENDORDEVICEID], false)
                                                         .Attributes
                                                         .ToDictionary(x => x.Name, x => x.Value);
 
@@ -856,14 +849,14 @@ namespace Secure.Auth.Suite.Windows.ViewModel
         void UpdateDeviceToDb(SasDbContext dbCtx, DeviceStatus currentStatus)
         {
             //Store Device in db.
-            Device devices = dbCtx.Devices
+            Device device = dbCtx.Devices
                                   .Where(x => x.Product == Product && x.UserId == _owner.Id)
                                   .FirstOrDefault();
 
-            if (devices != null)
+            if (device != null)
             {
-                devices.ModifiedTime = DateTime.UtcNow;
-                devices.Status = currentStatus;
+                device.ModifiedTime = DateTime.UtcNow;
+                device.Status = currentStatus;
 
                 _ = dbCtx.SaveChanges();
 
@@ -940,14 +933,14 @@ namespace Secure.Auth.Suite.Windows.ViewModel
                 X500DistinguishedName subjectName = PrepareSubjectName(irpUser);
 
                 //Generate CSR
-                var uuid = Attributes["Vendor Device Id"].Replace(" ", "").Trim();
-                var model = Attributes["Model Name"].Replace(" ", "").Trim();
+                var uuid = Attributes[AttributeConstants.ATTR_VENDORDEVICEID].Replace(" ", "").Trim();
+                var model = Attributes[AttributeConstants.ATTR_MODELNAME].Replace(" ", "").Trim();
                 var domain = _owner.Domain.Replace(" ", "").Trim();
                 var subjectAlternateValue = uuid + "." + model + "._device." + domain;
 
                 log.Info("Generating CSR...");
                 string csr = certStorage.GenerateCSR(subjectName: subjectName,
-                                                     keyBits: 2048,
+                                                     keyBits: CertificateConstants.KEY_BITS,
                                                      email: Owner.Email,
                                                      upn: irpUser.Upn,
                                                      generalName: subjectAlternateValue,
@@ -956,14 +949,12 @@ namespace Secure.Auth.Suite.Windows.ViewModel
 
                 // Request Certificate
                 log.Info($"Requesting certificate for device {Name}");
-                var response = _irpClient.RequestNewCertificate(csrBinary: Encoding.UTF8.GetBytes(csr),
-                                                                uuid: Attributes["Vendor Device Id"],
-                                                                profileName: profile.ProfileName,
-                                                                certificateType: null,
-                                                                clientCertificateExpirationDays: null,
-                                                                logCsrResponse: false);
-
-                var irpResponse = response;
+                var irpResponse = _irpClient.RequestNewCertificate(csrBinary: Encoding.UTF8.GetBytes(csr),
+                                                                   uuid: Attributes[AttributeConstants.ATTR_VENDORDEVICEID],
+                                                                   profileName: profile.ProfileName,
+                                                                   certificateType: null,
+                                                                   clientCertificateExpirationDays: null,
+                                                                   logCsrResponse: false);
 
                 // Import Certificate 
                 log.Info($"Preparing certificate for device {Name}");
@@ -1130,25 +1121,25 @@ namespace Secure.Auth.Suite.Windows.ViewModel
             // example, with a 30 day renewal threshold and a start far enough ahead, 30 days apart
             // gives 31.
             var dayDiff = (notificationStartTime - scheduleStartTime).Days + 1;
-            int mcd = 1;
+            int dayInterval = 1;
             int maximumNotificationCount = 3;
 
             //Build notification day difference
             if (dayDiff > maximumNotificationCount)
             {
-                mcd = dayDiff / maximumNotificationCount;
+                dayInterval = dayDiff / maximumNotificationCount;
                 dayDiff = maximumNotificationCount;
             }
 
             // One extra slot is reserved for the reminder after expiry, so the array holds dayDiff
             // + 1 entries.
             DateTime[] triggerTime = new DateTime[dayDiff + 1];
-            int ctr = 0;
+            int daysBefore = 0;
 
             for (int i = 0; i < dayDiff; i++)
             {
-                triggerTime[i] = notificationStartTime.AddDays(-ctr);
-                ctr += mcd;
+                triggerTime[i] = notificationStartTime.AddDays(-daysBefore);
+                daysBefore += dayInterval;
             }
 
             //Build final day notification for certificate expiration.
@@ -1194,11 +1185,11 @@ namespace Secure.Auth.Suite.Windows.ViewModel
             var notifier = ToastNotificationManagerCompat.CreateToastNotifier();
 
             //Remove scheduled notifications from windows.
-            foreach (var shdToast in notifier.GetScheduledToastNotifications()
+            foreach (var scheduledToast in notifier.GetScheduledToastNotifications()
                                              .Where(i => i.Tag == _owner.UserId))
             {
-                notifier.RemoveFromSchedule(shdToast);
-                log.Info($"Removed scheduled notification from windows. Tag :{shdToast.Tag}");
+                notifier.RemoveFromSchedule(scheduledToast);
+                log.Info($"Removed scheduled notification from windows. Tag :{scheduledToast.Tag}");
             }
         }
         void DeleteNotifications(SasDbContext dbCtx, Certificate certItem)
