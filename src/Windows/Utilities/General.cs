@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Management;
 using Secure.Auth.Suite.Common.Extensions;
+using Secure.Auth.Suite.Common.Utils;
 
 namespace Secure.Auth.Suite.Windows.Utilities
 {
@@ -18,16 +19,16 @@ namespace Secure.Auth.Suite.Windows.Utilities
             // key rather than sending a blank. Results are sorted by key.
             return new Dictionary<string, string>
             {
-                { "Device Name", WmiDeviceComponent.GetValue("Win32_ComputerSystem", "Name") },
-                { "Vendor Device Id", WmiDeviceComponent.GetValue("Win32_ComputerSystemProduct", "UUID") },
-                { "Serial Number", WmiDeviceComponent.GetValue("Win32_BaseBoard", "SerialNumber") },
-                { "MAC Address", WmiDeviceComponent.GetValue("Win32_NetworkAdapter", "MACAddress") },
-                { "Model Name", WmiDeviceComponent.GetValue("Win32_ComputerSystem", "Model") },
-                { "OS Name", WmiDeviceComponent.GetValue("Win32_OperatingSystem", "Caption") },
-                { "OS Version", WmiDeviceComponent.GetValue("Win32_OperatingSystem", "Version") },
-                { "Manufacturer Name", WmiDeviceComponent.GetValue("Win32_ComputerSystem", "Manufacturer") },
-                { "Processor Details", WmiDeviceComponent.GetValue("Win32_ComputerSystem", "SystemType")},
-                { "Domain Joined", WmiDeviceComponent.GetValue("Win32_ComputerSystem", "PartOfDomain")}
+                { AttributeConstants.ATTR_DEVICENAME, WmiDeviceComponent.GetValue("Win32_ComputerSystem", "Name") },
+                { AttributeConstants.ATTR_VENDORDEVICEID, WmiDeviceComponent.GetValue("Win32_ComputerSystemProduct", "UUID") },
+                { AttributeConstants.ATTR_SERIALNUMBER, WmiDeviceComponent.GetValue("Win32_BaseBoard", "SerialNumber") },
+                { AttributeConstants.ATTR_MAC, WmiDeviceComponent.GetValue("Win32_NetworkAdapter", "MACAddress") },
+                { AttributeConstants.ATTR_MODELNAME, WmiDeviceComponent.GetValue("Win32_ComputerSystem", "Model") },
+                { AttributeConstants.ATTR_OSNAME, WmiDeviceComponent.GetValue("Win32_OperatingSystem", "Caption") },
+                { AttributeConstants.ATTR_OSVERSION, WmiDeviceComponent.GetValue("Win32_OperatingSystem", "Version") },
+                { AttributeConstants.ATTR_MANUFACTURERNAME, WmiDeviceComponent.GetValue("Win32_ComputerSystem", "Manufacturer") },
+                { AttributeConstants.ATTR_PROCESSORDETAILS, WmiDeviceComponent.GetValue("Win32_ComputerSystem", "SystemType")},
+                { AttributeConstants.ATTR_DOMAINJOINED, WmiDeviceComponent.GetValue("Win32_ComputerSystem", "PartOfDomain")}
             }
             .Where(f => f.Value.IsNotNullNorEmpty())
             .OrderBy(x => x.Key)
