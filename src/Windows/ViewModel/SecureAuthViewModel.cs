@@ -554,8 +554,8 @@ namespace Secure.Auth.Suite.Windows.ViewModel
                 store.Open(OpenFlags.OpenExistingOnly);
                 // The last argument, true, returns only certificates that pass validation. When
                 // several match, the one that expires latest is taken.
-                var cert = store.Certificates.Find(X509FindType.FindBySerialNumber, userCert.SerialNumber, true);
-                certificate = cert.Count <= 0 ? null : cert.OfType<X509Certificate2>()?
+                var matchingCerts = store.Certificates.Find(X509FindType.FindBySerialNumber, userCert.SerialNumber, true);
+                certificate = matchingCerts.Count <= 0 ? null : matchingCerts.OfType<X509Certificate2>()?
                     .ToList()?
                     .OrderByDescending(x => x.NotAfter)
                     .First();
@@ -563,7 +563,7 @@ namespace Secure.Auth.Suite.Windows.ViewModel
             
             if (certificate != null)
             {
-                status = (CertificateStatus)certificate?.ValidateComplete(ref chainStatus);
+                status = certificate.ValidateComplete(ref chainStatus);
 
                 log.Info($"Obtained certificate from windows store. {certificate?.SerialNumber} | Status : {status}");
 
@@ -782,7 +782,7 @@ namespace Secure.Auth.Suite.Windows.ViewModel
             {
                 devices.ToList().ForEach(x =>
                {
-                   var device = new ProductModel
+                   var product = new ProductModel
                    {
                        UserId = accountModel.UserId,
                        Type = x.Product,
@@ -792,21 +792,21 @@ namespace Secure.Auth.Suite.Windows.ViewModel
                    };
 
                    // Keeps one entry for each product type per account.
-                   var existingDevice = accountModel.SupportedProducts.Where(d => d.UserId == accountModel.UserId && d.Type == device.Type).FirstOrDefault();
-                   if (existingDevice == null)
+                   var existingProduct = accountModel.SupportedProducts.Where(d => d.UserId == accountModel.UserId && d.Type == product.Type).FirstOrDefault();
+                   if (existingProduct == null)
                    {
-                       accountModel.SupportedProducts.Add(device);
+                       accountModel.SupportedProducts.Add(product);
                    }
                });
             }
         }
 
-        private Device GetDevice(SasDbContext dbCtx, Common.Models.Data.Product productid)
+        private Device GetDevice(SasDbContext dbCtx, Common.Models.Data.Product product)
         {
             try
             {
                 var existingUser = dbCtx.Accounts.Where(x => x.UserId == SelectedAccount.UserId).FirstOrDefault();
-                return dbCtx.Devices.Where(x => x.Product == productid && x.UserId == existingUser.Id).FirstOrDefault();
+                return dbCtx.Devices.Where(x => x.Product == product && x.UserId == existingUser.Id).FirstOrDefault();
             }
             catch (Exception ex)
             {
@@ -917,7 +917,7 @@ namespace Secure.Auth.Suite.Windows.ViewModel
 
         /// <summary>
         /// Fetches the licence for one capability and maps it to a product. SDP, IK and SDA are
-        /// mapped; any other capability maps to product 0.
+        /// mapped; any other capability maps to UNKNOWN.
         /// </summary>
         private void SyncProduct(SasDbContext dbCtx, IRP.Common.Enumerator.EntityCapabilities entityCapability)
         {
@@ -934,7 +934,7 @@ namespace Secure.Auth.Suite.Windows.ViewModel
                         ? Common.Models.Data.Product.IDENTITY_KEY
                         : entityCapability == IRP.Common.Enumerator.EntityCapabilities.SDA
                             ? Common.Models.Data.Product.STRONG_DEVICE_AUTHENTICATION
-                            : 0,
+                            : Common.Models.Data.Product.UNKNOWN,
                 LicenseKey = cap.Token
             };
 
@@ -960,8 +960,8 @@ namespace Secure.Auth.Suite.Windows.ViewModel
             // product.
             device = GetDevice(dbCtx, prod.Type);
             prod.Device = device;
-            var existingAccount = _selectedAccount.SupportedProducts.Where(x => x.UserId == _selectedAccount.UserId && x.Type == prod.Type).FirstOrDefault();
-            if (existingAccount == null)
+            var existingProduct = _selectedAccount.SupportedProducts.Where(x => x.UserId == _selectedAccount.UserId && x.Type == prod.Type).FirstOrDefault();
+            if (existingProduct == null)
             {
                 _selectedAccount.SupportedProducts.Add(prod);
             }
