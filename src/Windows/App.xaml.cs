@@ -43,13 +43,13 @@ namespace Secure.Auth.Suite.Windows
             // and in the preference handler. Without the key or value Windows shows light mode.
             using (var personalize = Microsoft.Win32.Registry.CurrentUser.OpenSubKey("Software\\Microsoft\\Windows\\CurrentVersion\\Themes\\Personalize"))
                 _preLoadedTheme = personalize?.GetValue("AppsUseLightTheme") is int lightTheme ? lightTheme : 1;
-            var theme_mode = _preLoadedTheme == 1 ? "pack://application:,,,/SecureAuthenticationSuite;component/Themes/theme-light.xaml" : "pack://application:,,,/SecureAuthenticationSuite;component/Themes/theme-dark.xaml";
+            var themeUri = _preLoadedTheme == 1 ? "pack://application:,,,/SecureAuthenticationSuite;component/Themes/theme-light.xaml" : "pack://application:,,,/SecureAuthenticationSuite;component/Themes/theme-dark.xaml";
             // The splash screen runs on its own STA thread with its own dispatcher, so it can
             // animate while this thread builds the main window.
             var splashScreenThread = new System.Threading.Thread(new ThreadStart(() =>
             {
                 SplashScreenHelper.SplashScreen = new SplashScreen();
-                SplashScreenHelper.Show(theme_mode);
+                SplashScreenHelper.Show(themeUri);
                 System.Windows.Threading.Dispatcher.Run();
             }));
             splashScreenThread.SetApartmentState(System.Threading.ApartmentState.STA);
@@ -62,7 +62,7 @@ namespace Secure.Auth.Suite.Windows
 
             MainWindow = new MainWindow();
             MainWindow.DataContext = viewModel;
-            ((System.Windows.ResourceDictionary)((System.Windows.FrameworkElement)MainWindow).Resources.MergedDictionaries[0]).Source = new Uri(theme_mode);
+            MainWindow.Resources.MergedDictionaries[0].Source = new Uri(themeUri);
             SystemEvents.UserPreferenceChanging += SystemEvents_UserPreferenceChanging;
 
             SplashScreenHelper.Hide();
@@ -157,8 +157,8 @@ namespace Secure.Auth.Suite.Windows
                 newTheme = personalize?.GetValue("AppsUseLightTheme") is int lightTheme ? lightTheme : 1;
             if (newTheme != _preLoadedTheme)
             {
-                var theme_mode = newTheme == 1 ? "pack://application:,,,/SecureAuthenticationSuite;component/Themes/theme-light.xaml" : "pack://application:,,,/SecureAuthenticationSuite;component/Themes/theme-dark.xaml";
-                ((System.Windows.ResourceDictionary)((System.Windows.FrameworkElement)MainWindow).Resources.MergedDictionaries[0]).Source = new Uri(theme_mode);
+                var themeUri = newTheme == 1 ? "pack://application:,,,/SecureAuthenticationSuite;component/Themes/theme-light.xaml" : "pack://application:,,,/SecureAuthenticationSuite;component/Themes/theme-dark.xaml";
+                MainWindow.Resources.MergedDictionaries[0].Source = new Uri(themeUri);
                 _preLoadedTheme = newTheme;
                 notifyIcon.ContextMenuStrip.Renderer = new Infrastructure.ContextMenuRenderer(newTheme != 1);
                 notifyIcon.ContextMenuStrip.ForeColor = newTheme == 1 ? System.Drawing.Color.Black : System.Drawing.Color.White;

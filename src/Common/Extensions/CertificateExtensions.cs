@@ -194,8 +194,7 @@ namespace Secure.Auth.Suite.Common.Extensions
             foreach (var str in fullName.Split(new[] {"\r\n", "\r", "\n"}, StringSplitOptions.None))
                 if (str.StartsWith(property + "="))
                 {
-                    var tmp = property + "=";
-                    return str.Replace(tmp, "");
+                    return str.Replace(property + "=", "");
                 }
 
             return string.Empty;

@@ -11,11 +11,11 @@ namespace Secure.Auth.Suite.Common.Extensions
         /// Validates X509 certificate
         /// </summary>
         /// <param name="certificate">X509Certificate instance</param>
-        /// <param name="_statusFlag">X509 Certificate validation status</param>
+        /// <param name="chainStatus">X509 Certificate validation status</param>
         /// <param name="offline">Indicates whether validation should be done offline or include revocation check through internet</param>
         /// <returns></returns>
         public static CertificateStatus Validate(this X509Certificate2 certificate,
-            ref X509ChainStatus _statusFlag, bool offline = false)
+            ref X509ChainStatus chainStatus, bool offline = false)
         {
             var x509Chain = new X509Chain
             {
@@ -32,7 +32,7 @@ namespace Secure.Auth.Suite.Common.Extensions
 
             foreach (var statusFlag in x509Chain.ChainStatus)
             {
-                _statusFlag = statusFlag;
+                chainStatus = statusFlag;
 
                 if (statusFlag.Status == X509ChainStatusFlags.Revoked)
                     return CertificateStatus.REVOKED;
@@ -56,14 +56,13 @@ namespace Secure.Auth.Suite.Common.Extensions
         }
 
         public static CertificateStatus ValidateComplete(this X509Certificate2 certificate,
-            ref X509ChainStatus _statusFlag)
+            ref X509ChainStatus chainStatus)
         {
-            var result = Validate(certificate, ref _statusFlag);
+            var result = Validate(certificate, ref chainStatus);
 
             if (result == CertificateStatus.VALID)
             {
-                result = Validate(certificate, ref _statusFlag, true);
-                result = (result == CertificateStatus.VALID) ? CertificateStatus.VALID : result;
+                result = Validate(certificate, ref chainStatus, true);
             }
 
             return result;

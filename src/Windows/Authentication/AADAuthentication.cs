@@ -35,14 +35,14 @@ namespace Secure.Auth.Suite.Windows.Authentication
 
         public async Task<bool> SignInAsync()
         {
-            var Scopes = new List<string>() { Resources.AADScopes };
+            var scopes = new List<string>() { Resources.AADScopes };
             try
             {
                 var accounts = await _pca.GetAccountsAsync();
                 var account = accounts.FirstOrDefault();
                 // The sign-in is always interactive. The cached account read above is not passed
                 // in, so each call prompts the user.
-                AuthenticationResult authenticationResult = await _pca.AcquireTokenInteractive(Scopes).ExecuteAsync();
+                AuthenticationResult authenticationResult = await _pca.AcquireTokenInteractive(scopes).ExecuteAsync();
                 Token = authenticationResult?.AccessToken;
                 return true;
             }

@@ -39,16 +39,16 @@ namespace Secure.Auth.Suite.Windows.Authentication
         public async Task<AuthorizationCodeResponseUrl> ReceiveCodeAsync(AuthorizationCodeRequestUrl url, CancellationToken taskCancellationToken)
         {
             string domain = CredentialID.GetDomainName();
-            string ouathUrl = url.Build().AbsoluteUri;
+            string oauthUrl = url.Build().AbsoluteUri;
             // Every "/v2" in the built authorization URL is removed, wherever it occurs.
-            ouathUrl = ouathUrl.Replace("/v2", "");
+            oauthUrl = oauthUrl.Replace("/v2", "");
             // hd limits the account picker to the domain of CredentialID, and user_id suggests
             // that exact account.
-            string modifiedOuathUrl = $"{ouathUrl}&hd={Uri.EscapeDataString(domain)}&user_id={Uri.EscapeDataString(CredentialID)}";
+            string modifiedOauthUrl = $"{oauthUrl}&hd={Uri.EscapeDataString(domain)}&user_id={Uri.EscapeDataString(CredentialID)}";
             _tcsAuthorizationCodeResponse = new TaskCompletionSource<AuthorizationCodeResponseUrl>();
             // The dialog is expected to complete the task source. ShowDialog blocks until the
             // dialog closes, and only then is the task awaited.
-            AuthorizationDialog authDialog = new AuthorizationDialog(new Uri(modifiedOuathUrl), ref _tcsAuthorizationCodeResponse);
+            AuthorizationDialog authDialog = new AuthorizationDialog(new Uri(modifiedOauthUrl), ref _tcsAuthorizationCodeResponse);
             authDialog.ShowDialog();
             return await _tcsAuthorizationCodeResponse.Task;
         }

@@ -69,7 +69,7 @@ namespace Secure.Auth.Suite.Windows.ViewModel
             _parentAction.Navigate(ViewStates.Products, Owner);
         }, () => !IsBusy);
 
-        public RelayCommand<MailType> MailCommand => new RelayCommand<MailType>((MailType _mailType) =>
+        public RelayCommand<MailType> MailCommand => new RelayCommand<MailType>((MailType mailType) =>
         {
             try
             {
@@ -91,8 +91,8 @@ namespace Secure.Auth.Suite.Windows.ViewModel
 
                 string subject = "SAS " + SAVersion + " - device_log";
 
-                string mailSubject = _mailType == MailType.SendLog ? subject : Resources.SUPPORTENQUIRY;
-                string mailContent = _mailType == MailType.SendLog ? sbSysInfo.ToString() : string.Empty;
+                string mailSubject = mailType == MailType.SendLog ? subject : Resources.SUPPORTENQUIRY;
+                string mailContent = mailType == MailType.SendLog ? sbSysInfo.ToString() : string.Empty;
 
                 using SmtpClient client = new SmtpClient();
 
@@ -107,7 +107,7 @@ namespace Secure.Auth.Suite.Windows.ViewModel
                 client.PickupDirectoryLocation = pickupDirectory;
 
                 using MailMessage msg = new MailMessage(Owner.Email, Owner.ContactEmail, mailSubject, mailContent);
-                if (_mailType == MailType.SendLog)
+                if (mailType == MailType.SendLog)
                     msg.Attachments.Add(new Attachment(logPath));
 
                 msg.Headers.Add("X-Unsent", "1");
@@ -131,7 +131,7 @@ namespace Secure.Auth.Suite.Windows.ViewModel
             {
                 log.Error($"Failed to open mail item {ex.Message}, {ex}");
 
-                if (_mailType == MailType.SendLog)
+                if (mailType == MailType.SendLog)
                     MessageBox.Show(Resources.MAILBOXFAILURE + ex.Message, Resources.ERRORREPORT, MessageBoxButtons.OK, MessageBoxIcon.Warning);
             }
         });

@@ -18,11 +18,11 @@ namespace Secure.Auth.Suite.Windows.Views.ExternalAuthViews
         /// The caller's completion source is kept so that the awaiting sign-in code resumes when
         /// the redirect is caught.
         /// </summary>
-        public AuthorizationDialog(Uri browswerUri, ref TaskCompletionSource<AuthorizationCodeResponseUrl> TcsAuthorizationCodeResponse)
+        public AuthorizationDialog(Uri browserUri, ref TaskCompletionSource<AuthorizationCodeResponseUrl> tcsAuthorizationCodeResponse)
         {
             InitializeComponent();
-            _tcsAuthorizationCodeResponse = TcsAuthorizationCodeResponse;
-            authWebBrowser.Navigate(browswerUri);
+            _tcsAuthorizationCodeResponse = tcsAuthorizationCodeResponse;
+            authWebBrowser.Navigate(browserUri);
         }
 
         private void AuthWebBrowser_Navigation(object sender, NavigatingCancelEventArgs e)
