@@ -232,7 +232,7 @@ namespace Secure.Auth.Suite.Windows.CertStorage
             uint size = 1024;
             if (CryptoAPI.CryptGetProvParam(hCryptProv, CryptoAPI.ProviderParamType.PP_CONTAINER, containerBuffer, ref size, 0))
             {
-                String readerName = containerBuffer.ToString();
+                String cardContainerName = containerBuffer.ToString();
             }
 
             IntPtr keyHandle = IntPtr.Zero;
